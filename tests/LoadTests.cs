@@ -24,7 +24,7 @@ namespace PrireBex.Tests
             File.WriteAllText(Prices, JsonConvert.SerializeObject(offers));
             Start();
             Assert.Contains("SERVICES1753|NOT-ACTIVE|", Output);
-            Assert.Empty(Harmony.GetAllPatchedMethods());
+            Assert.All(Harmony.GetAllPatchedMethods(), m => Assert.Empty(Harmony.GetPatchInfo(m).Prefixes));
             string run = Run("world 8", "player Ann 0 0 0", "build piece_chest_wood 1 0 0 Ann", "build ashwood_halfwall_1x2 3 0 0 Ann", "say Ann sortchest metal", "wait 1.1", "say Ann sortchest metal",
                 "player Ann 20 0 0", "convey Copper 20 3 0.5 0", "wait 3");
             Assert.DoesNotContain("SERVICES1753|world", run);

@@ -9,7 +9,7 @@ namespace PrireBex.Tests
         /// <summary>Ann builds a chest at x and a belt 2 m beside it.</summary>
         private void Build(int x) => Run("player Ann " + (x - 1) + " 0 0", "build piece_chest_wood " + x + " 0 0 Ann", "build ashwood_halfwall_1x2 " + (x + 2) + " 0 0 Ann");
         /// <summary>Ann labels the chest at x, then walks off.</summary>
-        private string Label(string label, int x = 0) => Run("player Ann " + (x - 1) + " 0 0", "say Ann sortchest " + label, "wait 1.1", "say Ann sortchest " + label, "player Ann " + x + " 0 50");
+        private string Label(string label, int x = 0) => Run("player Ann " + (x - 1) + " 0 0", "wait 1.1", "say Ann sortchest " + label, "wait 1.1", "say Ann sortchest " + label, "player Ann " + x + " 0 50");
         private string Chest(int x = 0) => Objects("piece_chest_wood").Single(l => l.Contains("|(" + x + ".00,"));
 
         [Fact]
