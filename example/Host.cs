@@ -100,7 +100,7 @@ namespace PrireBex.Example
             }
             GameObject.Frame();
         }
-        private static readonly string[] Shown = { "pritelio•sort1753•name", "overrideHoverName", "pritelio•services1753•locked", "enigma•transaction•state", "pritelio•mystic1753•buyer", "pritelio•mystic1753•reserveUntil", "pritelio•mystic1753•actor", "pritelio•mystic1753•paid", "tamed", "creator", "playerID" };
+        private static readonly string[] Shown = { "pritelio•sort1753•name", "overrideHoverName", "pritelio•services1753•locked", "pritelio•services1753•token", "enigma•transaction•state", "pritelio•mystic1753•buyer", "pritelio•mystic1753•reserveUntil", "pritelio•mystic1753•actor", "pritelio•mystic1753•paid", "tamed", "creator", "playerID" };
         /// <summary>Each object: prefab, position, owner, stack or chest contents, label, lock, reservation and trader flags.</summary>
         private static void Show()
         {

@@ -511,7 +511,7 @@ namespace PrireBex
             if (source.Length != 4) { if (requested) Tell(p, "Build four coin piles of your own within 8 m of the table."); return; }
             // Any pile not yet owned is claimed here, and a later pass continues once all four
             // have been held for 0.75 s.
-            if (source.Any(x => !Own(View(x)))) { if (requested) Tell(p, "Checking the four piles; wait a moment."); return; }
+            if (source.Count(x => !Own(View(x))) > 0) { if (requested) Tell(p, "Checking the four piles; wait a moment."); return; }
             Vector3 at = table.transform.position + table.transform.right * 3f;
             // Probes down at most 8 m, starting 3 m above a point 3 m to the table's right; a hit
             // more than 4 m above or below the table counts as unusable ground.
