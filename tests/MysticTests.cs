@@ -24,13 +24,13 @@ namespace PrireBex.Tests
         {
             Run("world 22", "wait 0.6", "player Ann 200 0 0");
             Assert.Contains("Mystic: No accessible Epic Loot Enchanting Table nearby.", Run("say Ann mystic"));
-            (string table, string blocker, string answer)[] cases = {
-                ("0 0 0", "build piece_chest_wood 3.8 1 0 Ann", "Clear space beside the enchanting table; no payment taken."),
-                ("0 5 0", "", "Clear a safe place beside the enchanting table."),
-                ("0 0 0", "store enigma•coinPay•{0}•until 9999999999", "Build four coin piles of your own within 8 m of the table.") };
+            (int y, string blocker, string answer)[] cases = {
+                (0, "build piece_chest_wood 3.8 1 0 Ann", "Clear space beside the enchanting table; no payment taken."),
+                (5, "", "Clear a safe place beside the enchanting table."),
+                (0, "store enigma•coinPay•{0}•until 9999999999", "Build four coin piles of your own within 8 m of the table.") };
             for (int i = 0; i < cases.Length; i++)
             {
-                int x = 40 * i; string y = cases[i].table.Split(' ')[1];
+                int x = 40 * i, y = cases[i].y;
                 Run("player Ann " + x + " " + y + " -1", "build piece_enchantingtable " + x + " " + y + " 0 Ann");
                 for (int p = 0; p < 4; p++) Run("build treasure_pile " + (x - 1 - p) + " " + y + " 2 Ann");
                 Run(string.Format(cases[i].blocker, Objects("treasure_pile").Last().Split('|')[2].Substring(3)), "wait 1.1", "say Ann mystic");
