@@ -835,8 +835,8 @@ namespace PrireBex
             }
             public void Hold(Exception e)
             {
-                // Scanning pauses for 10 s after any failure; once a journal exists, heldStop
-                // stays set until the world UID changes.
+                // Scanning pauses for 10 s after any failure past Prepare; once a journal exists,
+                // heldStop stays set until the world UID changes.
                 s.scanAt = Time.realtimeSinceStartup + 10; if (receipt || (file != null && File.Exists(file))) s.heldStop = true;
                 // Relocks every object with the token, so the patches keep them frozen for manual
                 // review of the journal.

@@ -7,6 +7,8 @@ namespace PrireBex.Tests
 {
     public class GuardTests : HostTest
     {
+        private sealed class Unprepared : ITransfer
+        { public bool Held; public void Prepare() => throw new System.Exception("changed before prepare"); public void Deliver() { } public void Debit() { } public void Complete() { } public void Hold(System.Exception e) => Held = true; }
         private static ZDO Zdo(string prefab) => Object.FindObjectsByType<ZNetView>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(v => Utils.GetPrefabName(v.gameObject) == prefab).GetZDO();
 
         [Fact]
@@ -48,8 +50,11 @@ namespace PrireBex.Tests
         }
 
         [Fact]
-        public void AFailedStageAfterTheJournalHoldsEverything()
+        public void OnlyAStageFailingAfterTheJournalHoldsEverything()
         {
+            Unprepared transfer = new Unprepared();
+            Assert.False(Protocol.Run(transfer));
+            Assert.False(transfer.Held);
             Object.Destroy(ZNetScene.instance.GetPrefab("DvergerMageSupport").GetComponent<Character>());
             Run("world 44", "wait 0.6");
             Assert.Contains("SERVICES1753|HELD-NO-RETRY|summon|", Summon());
