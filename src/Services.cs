@@ -509,8 +509,8 @@ namespace PrireBex
             Piece[] source = pieces.Where(x => x && Id(x) == "treasure_pile" && x.GetCreator() == cid && Data(x) != null && Free(Data(x)) && Vector3.Distance(x.transform.position, table.transform.position) <= 8 && Vector3.Distance(x.transform.position, p.transform.position) <= 10).OrderBy(x => Data(x).m_uid.ToString(), StringComparer.Ordinal).Take(4).ToArray();
             // Take(4) caps the count, so this only rejects fewer than four piles.
             if (source.Length != 4) { if (requested) Tell(p, "Build four coin piles of your own within 8 m of the table."); return; }
-            // Any pile not yet owned is claimed here, and a later pass continues once all four
-            // have been held for 0.75 s.
+            // Every pile not yet owned is claimed here in the same pass (Count, unlike Any, calls
+            // Own on all four), and a later pass continues once all four have been held for 0.75 s.
             if (source.Count(x => !Own(View(x))) > 0) { if (requested) Tell(p, "Checking the four piles; wait a moment."); return; }
             Vector3 at = table.transform.position + table.transform.right * 3f;
             // Probes down at most 8 m, starting 3 m above a point 3 m to the table's right; a hit
