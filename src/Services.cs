@@ -145,7 +145,7 @@ namespace PrireBex
                 // removes the patches and disables the component so Update never runs.
                 if (new[] { WardEnabled, WardInside, WardPermitted, ChestAccess, LoadContainer, LoadDrop, SaveDrop }.Any(m => m == null))
                     throw new Exception("Native API changed; helper refused to start");
-                harmony = new Harmony("local.pritelio.conveyormystic1753");
+                harmony = new Harmony(PluginId);
                 harmony.PatchAll(typeof(Services).Assembly);
                 Logger.LogInfo("SERVICES1753|loaded|host-only|test-candidate|no-client-install-required");
             }
