@@ -715,7 +715,7 @@ namespace PrireBex
             /// The token is a fresh 32-digit hex GUID, shared by the journal file name, the locks
             /// and the receipts.
             /// </summary>
-            private readonly Services s; private readonly string kind, token = Guid.NewGuid().ToString("N"); private readonly ZNetView[] sources; private readonly ZNetView dest; private readonly byte[] before, after; private readonly int stack; private string file; private GameObject result; private bool receipt;
+            private readonly Services s; private readonly string kind, token = Guid.NewGuid().ToString("N"); private readonly ZNetView[] sources; private readonly ZNetView dest; private readonly byte[] before, after; private readonly int stack; private string file; private GameObject result; private bool journaled;
             public Player Actor; public GameObject SpawnPrefab; public Vector3 SpawnAt;
             public Work(Services s, string kind, ZNetView[] sources, ZNetView dest, byte[] before, byte[] after, int stack) { this.s = s; this.kind = kind; this.sources = sources; this.dest = dest; this.before = before; this.after = after; this.stack = stack; }
             public void Prepare()
@@ -731,9 +731,9 @@ namespace PrireBex
                 // The journal records each source with its serialized stack, the chest inventory
                 // before and after in base64, the item and the price.
                 var rec = new { state = "prepared", kind, world = s.world, token, actor = Actor ? Actor.GetPlayerID() : 0L, sources = sources.Select(v => new { id = v.GetZDO().m_uid.ToString(), prefab = Id(v), stack = NativeStack(v.GetComponent<ItemDrop>()) }).ToArray(), destination = dest ? dest.GetZDO().m_uid.ToString() : null, before = before == null ? null : Convert.ToBase64String(before), after = after == null ? null : Convert.ToBase64String(after), item = SpawnPrefab ? SpawnPrefab.name : null, price = stack };
-                // receipt marks that the journal exists; Hold only pauses the services and relocks
+                // journaled marks that the journal exists; Hold only pauses the services and relocks
                 // objects from this point on.
-                File.WriteAllText(file, JsonConvert.SerializeObject(rec, Formatting.Indented)); receipt = true;
+                File.WriteAllText(file, JsonConvert.SerializeObject(rec, Formatting.Indented)); journaled = true;
                 // Locking comes after the journal write, so every locked object has a journal that
                 // describes it.
                 foreach (ZNetView v in sources) s.LockView(v, token);
@@ -837,10 +837,10 @@ namespace PrireBex
             {
                 // Scanning pauses for 10 s after any failure past Prepare; once a journal exists,
                 // heldStop stays set until the world UID changes.
-                s.scanAt = Time.realtimeSinceStartup + 10; if (receipt || (file != null && File.Exists(file))) s.heldStop = true;
+                s.scanAt = Time.realtimeSinceStartup + 10; if (journaled || (file != null && File.Exists(file))) s.heldStop = true;
                 // Relocks every object with the token, so the patches keep them frozen for manual
                 // review of the journal.
-                if (receipt) { foreach (ZNetView v in sources) if (v && v.IsValid()) s.LockView(v, token); if (dest && dest.IsValid()) s.LockView(dest, token); if (result && View(result.transform)) s.LockView(View(result.transform), token); }
+                if (journaled) { foreach (ZNetView v in sources) if (v && v.IsValid()) s.LockView(v, token); if (dest && dest.IsValid()) s.LockView(dest, token); if (result && View(result.transform)) s.LockView(View(result.transform), token); }
                 s.Logger.LogError("SERVICES1753|HELD-NO-RETRY|" + kind + "|" + token + "|" + e + "|journal=" + file);
             }
         }
